@@ -1,6 +1,7 @@
 namespace Tests;
 
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -17,7 +18,7 @@ public sealed class EngineDriverTests : IDisposable
     private static readonly string Engine = Path.Combine(AppContext.BaseDirectory, "Mir4Launcher");
     private static readonly string Window = Path.Combine(AppContext.BaseDirectory, "window.txt");
     private static readonly string Clicks = Path.Combine(AppContext.BaseDirectory, "clicks.txt");
-    private readonly System.Collections.Generic.HashSet<int> gamesBefore = EngineDriver.SnapshotGamePids();
+    private readonly HashSet<int> gamesBefore = EngineDriver.SnapshotGamePids();
 
     public EngineDriverTests() => File.Delete(Window);
 
