@@ -119,11 +119,9 @@ public static class EngineDriver
             var h = engine.MainWindowHandle;
             // No window yet means nothing is done; the watcher tries again later.
             if (h == IntPtr.Zero) return;
-            const int GWL_EXSTYLE = -20;
-            const long WS_EX_TOOLWINDOW = 0x80;
-            var ex = Native.GetWindowLongPtr(h, GWL_EXSTYLE).ToInt64();
+            var ex = Native.GetWindowLongPtr(h, Native.GWL_EXSTYLE).ToInt64();
             // ORs the flag into the current extended style so the other bits stay as they are.
-            Native.SetWindowLongPtr(h, GWL_EXSTYLE, (IntPtr)(ex | WS_EX_TOOLWINDOW));
+            Native.SetWindowLongPtr(h, Native.GWL_EXSTYLE, (IntPtr)(ex | Native.WS_EX_TOOLWINDOW));
             var vx = Native.GetSystemMetrics(0);
             var vy = Native.GetSystemMetrics(1);
             // The window goes past the primary screen's size, e.g. 1920×1080 puts it at (2120,
