@@ -314,18 +314,18 @@ public static class EngineDriver
         try
         {
             // sobe a árvore até achar a pasta chamada Mir4Client
-            var full = Path.GetDirectoryName(gameExePath)!;
+            var dir = Path.GetDirectoryName(gameExePath)!;
             string? clientDir = null;
             // Starts at the exe's folder and climbs at most 6 levels, stopping at the root.
             for (var i = 0; i < 6 && clientDir == null; i++)
             {
-                if (Path.GetFileName(full).Equals("Mir4Client", StringComparison.OrdinalIgnoreCase))
-                    clientDir = full;
+                if (Path.GetFileName(dir).Equals("Mir4Client", StringComparison.OrdinalIgnoreCase))
+                    clientDir = dir;
                 else
                 {
-                    var up = Path.GetDirectoryName(full);
+                    var up = Path.GetDirectoryName(dir);
                     if (up == null) break;
-                    full = up;
+                    dir = up;
                 }
             }
             // The first Mir4Client found is the innermost one. …\Mir4Client\Mir4Client\Mir4G.exe
